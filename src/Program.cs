@@ -45,6 +45,15 @@ interface IShellLinkW {
     void SetPath([MarshalAs(UnmanagedType.LPWStr)] string path);
 }
 
+/// <summary>
+/// The shell's link coclass; creating it asks COM for a new shortcut object, which is cast to
+/// IShellLinkW and IPersistFile.
+/// </summary>
+[ComImport]
+[Guid("00021401-0000-0000-C000-000000000046")]
+class ShellLinkObject {
+}
+
 static class ShowTempoSetup {
     [DllImport("user32.dll")] static extern bool SetProcessDpiAwarenessContext(IntPtr context);
     [DllImport("user32.dll")] static extern bool SetProcessDPIAware();

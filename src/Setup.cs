@@ -370,7 +370,7 @@ internal static class SetupShortcuts
     /// users'.
     /// </summary>
     internal static string DesktopLink() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ShowTempo.lnk"); }
-    internal static string StartMenuLink() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ShowTempo.lnk"); }
+    internal static string StartMenuLink() { string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs); return Path.Combine(programs.Length == 0 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs") : programs, "ShowTempo.lnk"); }
 }
 
 internal static class SetupInstall
@@ -381,10 +381,10 @@ internal static class SetupInstall
     internal const string VersionText = "1.8.534";
     /// <summary>
     /// The package and engine are checked after extraction against these lowercase hex SHA-256
-    /// values.
+    /// values, those of the stand-ins that the build embeds from stubs/.
     /// </summary>
-    private const string PackageHash = "179213a1cdbfc6d776c2229386f2c16e03a66121a3a568ca811f009578023f3e";
-    private const string UpdaterHash = "76359cd4b0349a83337b941332ad042c90351c2bb0a4628307740324c97984cc";
+    private const string PackageHash = "3b0dc29fb9954524dcf829171d5dc4764c9866d9384ddfa12c913131976a6ac4";
+    private const string UpdaterHash = "bbeb34044be38a4acfd646debf4ec6a986cbcccda8fabef3851a28559cd6ae45";
     /// <summary>
     /// The SHA-1, name and byte count go into the RELEASES line for the engine; setup does not
     /// check them itself.
