@@ -68,8 +68,9 @@ internal static class SetupPolicy
         string candidate = Environment.ExpandEnvironmentVariables(value.Trim());
         if (!Path.IsPathRooted(candidate)) throw new IOException("Enter a full installation folder path, or select Browse.");
         // Stripping the trailing separator lets GetFileName see the last segment and keeps Within
-        // comparisons exact.
-        string full = Path.GetFullPath(candidate).TrimEnd(Path.DirectorySeparatorChar);
+        // comparisons exact; a drive root keeps it, so the app name is not appended drive-relative.
+        string full = Path.GetFullPath(candidate);
+        if (full.Length > Path.GetPathRoot(full).Length) full = full.TrimEnd(Path.DirectorySeparatorChar);
         // A leading double backslash marks a UNC network path, which is rejected.
         if (full.StartsWith(@"\\", StringComparison.Ordinal)) throw new IOException("Choose a local folder for ShowTempo.");
         if (!string.Equals(Path.GetFileName(full), "ShowTempo", StringComparison.OrdinalIgnoreCase)) return Path.Combine(full, "ShowTempo");

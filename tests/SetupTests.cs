@@ -69,6 +69,8 @@ public class SetupTests {
         StringAssert.StartsWith("Enter a full installation folder path", Assert.Throws<IOException>(() => SetupPolicy.NormalizeFolder("Apps/ShowTempo")).Message);
         string parent = NewFolder();
         Assert.AreEqual(Path.Combine(parent, "ShowTempo"), SetupPolicy.NormalizeFolder(parent + "/"));
+        string root = Path.GetPathRoot(parent);
+        Assert.AreEqual(Path.Combine(root, "ShowTempo"), SetupPolicy.NormalizeFolder(root));
         Directory.CreateDirectory(parent);
         File.WriteAllText(Path.Combine(parent, "notes.txt"), "");
         StringAssert.StartsWith("This folder contains other files.", Assert.Throws<IOException>(() => SetupPolicy.ValidateFolder(parent)).Message);
