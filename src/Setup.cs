@@ -469,7 +469,7 @@ internal static class SetupInstall
                 thread.IsBackground = true;
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
-                Action report_from_worker = () =>
+                Action reportFromWorker = () =>
                 {
                     string[] status = worker.ReadProgress();
                     int value;
@@ -485,11 +485,11 @@ internal static class SetupInstall
                 };
                 // Polls every 80 ms. Even if a poll throws, the finally waits for the worker
                 // thread to finish before the domain unload below.
-                try { while (!completed.WaitOne(80)) report_from_worker(); }
+                try { while (!completed.WaitOne(80)) reportFromWorker(); }
                 finally { completed.WaitOne(); thread.Join(); }
                 // One last read picks up a state set between the final poll and completion, such
                 // as the 89 registration step.
-                report_from_worker();
+                reportFromWorker();
                 // Rethrows the worker's exception while keeping its original stack trace.
                 if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
             }
