@@ -235,9 +235,9 @@ sealed class SetupWindow : Form {
         // text box is locked and Browse disabled so setup targets that folder.
         selected = SetupPolicy.ExistingFolder();
         folder.Text = selected;
-        bool userOwned = File.Exists(Path.Combine(selected, "Update.exe"));
-        folder.ReadOnly = userOwned;
-        browse.Enabled = !userOwned;
+        bool existingInstall = File.Exists(Path.Combine(selected, "Update.exe"));
+        folder.ReadOnly = existingInstall;
+        browse.Enabled = !existingInstall;
         browse.Click += (s, e) => {
             using (var chooser = new FolderBrowserDialog()) {
                 chooser.Description = "Choose the folder for ShowTempo. A ShowTempo folder will be created inside it.";
