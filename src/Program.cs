@@ -268,9 +268,7 @@ sealed class SetupWindow : Form {
         FormClosing += (s, e) => { if (busy) e.Cancel = true; };
         AcceptButton = primary;
         CancelButton = cancel;
-        // The target version literal also appears in ShowReady and StartInstall; all of them must
-        // match.
-        action = SetupPolicy.Decide(SetupPolicy.InstalledVersion(selected), new Version("1.8.534"));
+        action = SetupPolicy.Decide(SetupPolicy.InstalledVersion(selected), new Version(SetupInstall.VersionText));
         ShowReady();
     }
 
@@ -280,7 +278,7 @@ sealed class SetupWindow : Form {
     /// </summary>
     void ShowReady() {
         heading.Text = action == "blocked" ? "A newer ShowTempo is installed" : action == "repair" ? "Repair ShowTempo" : action == "update" ? "Update ShowTempo" : "Install ShowTempo";
-        copy.Text = "Version 1.8.534 · " + (folder.ReadOnly ? "Your existing installation folder is shown below. " : "Choose where ShowTempo will be installed. ") + "Your account, settings and saved workspace are kept.";
+        copy.Text = "Version " + SetupInstall.VersionText + " · " + (folder.ReadOnly ? "Your existing installation folder is shown below. " : "Choose where ShowTempo will be installed. ") + "Your account, settings and saved workspace are kept.";
         phase.Text = action == "blocked" ? "A newer version is already installed. Download the current installer to repair it." : "Ready. Installation starts only when you select the button below.";
         primary.Text = action == "repair" ? "Repair" : action == "update" ? "Update" : "Install";
         primary.Enabled = action != "blocked";
@@ -301,10 +299,10 @@ sealed class SetupWindow : Form {
             SetupPolicy.RequireAppClosed(selected);
             // The action is decided again because the folder may differ from the one checked at
             // startup.
-            action = SetupPolicy.Decide(SetupPolicy.InstalledVersion(selected), new Version("1.8.534"));
+            action = SetupPolicy.Decide(SetupPolicy.InstalledVersion(selected), new Version(SetupInstall.VersionText));
             if (action == "blocked") throw new IOException("A newer ShowTempo version is installed. Download the current installer.");
             if (action == "repair" || action == "update") {
-                DialogResult choice = MessageBox.Show(this, "ShowTempo is already installed in:\n" + selected + "\n\n" + (action == "repair" ? "Repair this installation?" : "Update this installation to 1.8.534?") + " Your saved account and workspace will be kept.", "ShowTempo Setup", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
+                DialogResult choice = MessageBox.Show(this, "ShowTempo is already installed in:\n" + selected + "\n\n" + (action == "repair" ? "Repair this installation?" : "Update this installation to " + SetupInstall.VersionText + "?") + " Your saved account and workspace will be kept.", "ShowTempo Setup", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
                 // Declining the confirmation returns before busy is set, so nothing has been
                 // changed.
                 if (choice != DialogResult.OK) return;

@@ -391,7 +391,7 @@ internal static class SetupInstall
     /// check them itself.
     /// </summary>
     private const string PackageSHA1 = "D1BD29BA2B2AF3F3632D8B90AC8C4F316272C8A2";
-    private const string PackageName = "showtempo-1.8.534-full.nupkg";
+    private const string PackageName = "showtempo-" + VersionText + "-full.nupkg";
     private const long PackageBytes = 164499413;
 
     /// <summary>
