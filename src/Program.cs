@@ -161,10 +161,8 @@ sealed class SetupWindow : Form {
         content.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
 
         var brand = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-        var mark = new ShowTempoMark { Size = new Size(76, 76) };
-        brand.Controls.Add(mark);
-        var name = new Label { Text = "ShowTempo", Font = new Font("Segoe UI", 22F, FontStyle.Bold), AutoSize = true, Margin = new Padding(14, 15, 0, 0) };
-        brand.Controls.Add(name);
+        brand.Controls.Add(new ShowTempoMark { Size = new Size(76, 76) });
+        brand.Controls.Add(new Label { Text = "ShowTempo", Font = new Font("Segoe UI", 22F, FontStyle.Bold), AutoSize = true, Margin = new Padding(14, 15, 0, 0) });
         content.Controls.Add(brand);
 
         heading.AutoSize = true;
@@ -192,7 +190,7 @@ sealed class SetupWindow : Form {
         folderRow.Controls.Add(folder, 0, 0);
         folderRow.Controls.Add(browse, 1, 0);
         content.Controls.Add(folderRow);
-        var detail = new Label { Text = "Creates a Desktop icon and a Start Menu shortcut for your Windows account.", AutoSize = true, MaximumSize = new Size(680, 0), Margin = new Padding(0, 12, 0, 12) }; content.Controls.Add(detail);
+        content.Controls.Add(new Label { Text = "Creates a Desktop icon and a Start Menu shortcut for your Windows account.", AutoSize = true, MaximumSize = new Size(680, 0), Margin = new Padding(0, 12, 0, 12) });
 
         var status = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill };
         status.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
@@ -324,7 +322,6 @@ sealed class SetupWindow : Form {
         var thread = new Thread(() => {
             int measured = 0;
             try {
-                string destination = selected;
                 // Runs on the worker thread: it records the stage and value for diagnostics, then
                 // queues the UI update, because controls must only be touched on the UI thread.
                 Action<int, string> progressHandler = (value, message) => {
@@ -332,7 +329,7 @@ sealed class SetupWindow : Form {
                     measured = value;
                     BeginInvoke(new Action(() => UpdateProgress(value, message)));
                 };
-                SetupInstall.Run(destination, progressHandler);
+                SetupInstall.Run(selected, progressHandler);
                 BeginInvoke(new Action(ShowComplete));
             } catch (Exception error) {
                 // The log is written on the worker thread with the last reported stage and value,
